@@ -19,6 +19,7 @@ namespace WcfClientLibrary
         private string configurationFilename = null;
         private string endpointConfigurationName = null;
         private Uri endpointConfigurationAddress = null;
+        private bool fieldsSet = false;
 
         /// <summary>
         /// With no name or address filter, the first client endpoint in the file whose contract
@@ -28,8 +29,9 @@ namespace WcfClientLibrary
             : base(typeof(TChannel))
         {
             this.configurationFilename = configurationFilename;
-            // The fields must be set before this call, because endpoint setup calls
-            // CreateDescription, which reads them.
+            // Endpoint setup calls CreateDescription, which reads the fields, so they are set
+            // first. Mono's base constructor calls it earlier too, before they are set.
+            fieldsSet = true;
             this.InitializeEndpoint((string)null, (EndpointAddress)null);
         }
 
@@ -48,6 +50,7 @@ namespace WcfClientLibrary
                 // equality.
                 endpointConfigurationAddress = endpointAddress.Uri;
             }
+            fieldsSet = true;
             this.InitializeEndpoint(endpointConfigurationName, endpointAddress);
         }
 
@@ -57,6 +60,10 @@ namespace WcfClientLibrary
         /// </summary>
         protected override ServiceEndpoint CreateDescription()
         {
+            if (!fieldsSet)
+            {
+                return base.CreateDescription();
+            }
             if (!File.Exists(configurationFilename))
             {
                 throw new FileNotFoundException(string.Format("Не найден конфигурационный файл \"{0}\" для WCF клиента", configurationFilename));
@@ -99,9 +106,10 @@ namespace WcfClientLibrary
                     // element type is not one GetBinding knows.
                     serviceEndpoint.Binding = CreateBinding(channelEndpointElement.Binding, configSectionGroup);
                 }
-                // Behaviors are added only to an endpoint that has none yet, so the configured set
-                // is not added twice.
-                if ((serviceEndpoint.Behaviors.Count == 0) && !string.IsNullOrEmpty(channelEndpointElement.BehaviorConfiguration))
+                // Behaviors are added only to an endpoint that has none yet but ClientCredentials
+                // (Mono's base description holds it, .NET adds it later), so the configured set is
+                // not added twice.
+                if ((serviceEndpoint.Behaviors.Count == serviceEndpoint.Behaviors.FindAll<ClientCredentials>().Count) && !string.IsNullOrEmpty(channelEndpointElement.BehaviorConfiguration))
                 {
                     AddBehaviors(channelEndpointElement.BehaviorConfiguration, serviceEndpoint, configSectionGroup);
                 }
@@ -211,25 +219,25 @@ namespace WcfClientLibrary
             {
                 return new System.ServiceModel.BasicHttpBinding();
             }
-            else if (bindingConfigurationElement is System.ServiceModel.Configuration.WSHttpBindingElement)
-            {
-                return new System.ServiceModel.WSHttpBinding();
-            }
             else if (bindingConfigurationElement is System.ServiceModel.Configuration.WS2007HttpBindingElement)
             {
                 return new System.ServiceModel.WS2007HttpBinding();
+            }
+            else if (bindingConfigurationElement is System.ServiceModel.Configuration.WSHttpBindingElement)
+            {
+                return new System.ServiceModel.WSHttpBinding();
             }
             else if (bindingConfigurationElement is System.ServiceModel.Configuration.WSDualHttpBindingElement)
             {
                 return new System.ServiceModel.WSDualHttpBinding();
             }
-            else if (bindingConfigurationElement is System.ServiceModel.Configuration.WSFederationHttpBindingElement)
-            {
-                return new System.ServiceModel.WSFederationHttpBinding();
-            }
             else if (bindingConfigurationElement is System.ServiceModel.Configuration.WS2007FederationHttpBindingElement)
             {
                 return new System.ServiceModel.WS2007FederationHttpBinding();
+            }
+            else if (bindingConfigurationElement is System.ServiceModel.Configuration.WSFederationHttpBindingElement)
+            {
+                return new System.ServiceModel.WSFederationHttpBinding();
             }
             else if (bindingConfigurationElement is System.ServiceModel.Configuration.NetTcpBindingElement)
             {
