@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.ServiceModel;
 using System.Text;
 using WcfClientLibrary.WcfServerReference;
@@ -76,22 +78,27 @@ namespace WcfClientLibrary.Tests
                 string config = ClientConfig("00:00:30", Endpoint("Main", address));
                 string missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".config");
                 string notXml = "not xml " + Guid.NewGuid();
-                AssertFails("", "Main", "CalcZerv", "Не указан конфигурационный файл");
-                AssertFails(missing, "Main", "CalcZerv", "Не найден конфигурационный файл \"" + missing + "\"");
-                AssertFails(config, "Missing", "CalcZerv", "В конфигурационном файле нет определения конечной точки с контрактом \"" + TestFiles.Contract + "\" и именем \"Missing\"");
+                AssertFails("", "Main", "Не указан конфигурационный файл");
+                AssertFails(missing, "Main", "Не найден конфигурационный файл \"" + missing + "\"");
+                AssertFails(config, "Missing", "В конфигурационном файле нет определения конечной точки с контрактом \"" + TestFiles.Contract + "\" и именем \"Missing\"");
                 Assert.Null(client.ExecuteRequest(config, "Main", "", "", notXml, "CalcZerv"));
                 Assert.Contains("Ошибка WCF сервера при обращении к серверу учета; Запрос - " + notXml, Log());
-                // A timeout is not retried on the reserve endpoint.
+                // A listener that never answers, so the short sendTimeout always runs out; a
+                // timeout is not retried on the reserve endpoint.
+                TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+                silent.Start();
                 string request = Request();
-                Assert.Null(client.ExecuteRequest(ClientConfig("00:00:00.001", Endpoint("Main", address)), "Main", "Main", "", request, "FileServer"));
+                string silentConfig = ClientConfig("00:00:00.500", Endpoint("Main", "http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/WcfServices"));
+                Assert.Null(client.ExecuteRequest(silentConfig, "Main", "Main", "", request, "FileServer"));
                 Assert.Contains("2Ошибка WCF сервера при обращении к серверу FileServer; Запрос - " + request, Log());
+                silent.Stop();
             }
         }
 
-        private void AssertFails(string config, string endpointName, string serverName, string error)
+        private void AssertFails(string config, string endpointName, string error)
         {
             string request = Request();
-            Assert.Null(client.ExecuteRequest(config, endpointName, "", "", request, serverName));
+            Assert.Null(client.ExecuteRequest(config, endpointName, "", "", request, "CalcZerv"));
             Assert.Contains("Запрос - " + request + "; Ошибка - " + error, Log());
         }
 
