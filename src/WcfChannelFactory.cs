@@ -104,7 +104,7 @@ namespace WcfClientLibrary
                 {
                     // This stays null when the binding section has no configured binding or its
                     // element type is not one GetBinding knows.
-                    serviceEndpoint.Binding = CreateBinding(channelEndpointElement.Binding, configSectionGroup);
+                    serviceEndpoint.Binding = CreateBinding(channelEndpointElement.Binding, channelEndpointElement.BindingConfiguration, configSectionGroup);
                 }
                 // Behaviors are added only to an endpoint that has none yet but ClientCredentials
                 // (Mono's base description holds it, .NET adds it later), so the configured set is
@@ -184,15 +184,24 @@ namespace WcfClientLibrary
         }
 
         /// <summary>
-        /// Looks up the binding section by binding type name and uses only the first configured
-        /// binding in it. An empty section returns null.
+        /// Looks up the binding section by binding type name and uses the configured binding named
+        /// by the endpoint's bindingConfiguration, or the first one when none has that name. An
+        /// empty section returns null.
         /// </summary>
-        private Binding CreateBinding(string bindingName, ServiceModelSectionGroup serviceModelSectionGroup)
+        private Binding CreateBinding(string bindingName, string bindingConfiguration, ServiceModelSectionGroup serviceModelSectionGroup)
         {
             BindingCollectionElement bindingCollectionElement = serviceModelSectionGroup.Bindings[bindingName];
             if (bindingCollectionElement.ConfiguredBindings.Count > 0)
             {
                 IBindingConfigurationElement bindingConfigurationElement = bindingCollectionElement.ConfiguredBindings[0];
+                foreach (IBindingConfigurationElement configuredBinding in bindingCollectionElement.ConfiguredBindings)
+                {
+                    if (configuredBinding.Name == bindingConfiguration)
+                    {
+                        bindingConfigurationElement = configuredBinding;
+                        break;
+                    }
+                }
                 Binding binding = GetBinding(bindingConfigurationElement);
                 if ((bindingConfigurationElement != null) && (binding != null))
                 {

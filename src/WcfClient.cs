@@ -207,6 +207,7 @@ namespace WcfClientLibrary
                     }
                     catch (Exception ex)
                     {
+                        channelFactory.Abort();
                         errorMessage = string.Empty;
                         switch (serverName)
                         {
@@ -214,10 +215,10 @@ namespace WcfClientLibrary
                                 errorMessage = string.Format("3Ошибка WCF клиента при обращении к серверу FileServer; Запрос - {0}; Ошибка - {1}", request, ex.Message);
                                 break;
                             case "CalcZerv":
-                                errorMessage = string.Format("Ошибка WCF клиента при обращении к серверу учета; Запрос - {0}; Ошибка - {1}", request, exc.Message);
+                                errorMessage = string.Format("Ошибка WCF клиента при обращении к серверу учета; Запрос - {0}; Ошибка - {1}", request, ex.Message);
                                 break;
                             default:
-                                errorMessage = string.Format("Ошибка WCF клиента при обращении к серверу; Запрос - {0}; Ошибка - {1}", request, exc.Message);
+                                errorMessage = string.Format("Ошибка WCF клиента при обращении к серверу; Запрос - {0}; Ошибка - {1}", request, ex.Message);
                                 break;
                         }
                         WriteLogMessage(errorMessage);

@@ -14,7 +14,7 @@ namespace WcfClientLibrary.Tests
     {
         private static readonly string Config = TestFiles.Config(
             "<bindings>" +
-            "<basicHttpBinding><binding name=\"b\" sendTimeout=\"00:01:01\"/></basicHttpBinding>" +
+            "<basicHttpBinding><binding name=\"a\" sendTimeout=\"00:01:00\"/><binding name=\"b\" sendTimeout=\"00:01:01\"/></basicHttpBinding>" +
             "<netTcpBinding><binding name=\"t\" sendTimeout=\"00:01:02\"/></netTcpBinding>" +
             "<customBinding><binding name=\"c\" sendTimeout=\"00:01:03\"><textMessageEncoding/><httpTransport/></binding></customBinding>" +
             "<ws2007FederationHttpBinding><binding name=\"f\" sendTimeout=\"00:01:04\"/></ws2007FederationHttpBinding>" +
@@ -22,7 +22,7 @@ namespace WcfClientLibrary.Tests
             "<behaviors><endpointBehaviors><behavior name=\"bh\"><dataContractSerializer maxItemsInObjectGraph=\"1000\"/><clientVia viaUri=\"http://127.0.0.1:9/via\"/></behavior></endpointBehaviors></behaviors>" +
             "<client>" +
             "<endpoint name=\"Other\" address=\"http://127.0.0.1:9/o\" binding=\"basicHttpBinding\" contract=\"Other.IContract\"/>" +
-            "<endpoint name=\"Basic\" address=\"http://127.0.0.1:9/b\" binding=\"basicHttpBinding\" contract=\"" + TestFiles.Contract + "\" behaviorConfiguration=\"bh\">" +
+            "<endpoint name=\"Basic\" address=\"http://127.0.0.1:9/b\" binding=\"basicHttpBinding\" bindingConfiguration=\"b\" contract=\"" + TestFiles.Contract + "\" behaviorConfiguration=\"bh\">" +
             "<identity><dns value=\"host.test\"/></identity><headers><Tenant xmlns=\"urn:test\">7</Tenant></headers></endpoint>" +
             "<endpoint name=\"Tcp\" address=\"net.tcp://127.0.0.1:9/t\" binding=\"netTcpBinding\" contract=\"" + TestFiles.Contract + "\">" +
             "<identity><userPrincipalName value=\"user@test\"/></identity></endpoint>" +
