@@ -32,7 +32,7 @@ namespace WcfClientLibrary
             // Endpoint setup calls CreateDescription, which reads the fields, so they are set
             // first. Mono's base constructor calls it earlier too, before they are set.
             fieldsSet = true;
-            this.InitializeEndpoint((string)null, (EndpointAddress)null);
+            this.InitializeEndpoint((string)null, null);
         }
 
         /// <summary>
@@ -44,7 +44,7 @@ namespace WcfClientLibrary
         {
             this.configurationFilename = configurationFilename;
             this.endpointConfigurationName = endpointConfigurationName;
-            if (endpointAddress != (EndpointAddress)null)
+            if (endpointAddress != null)
             {
                 // Only the Uri is kept, and it is matched against the configured address by Uri
                 // equality.
@@ -85,7 +85,7 @@ namespace WcfClientLibrary
                 {
                     if (string.IsNullOrEmpty(endpointConfigurationName) || endpointConfigurationName == currentchannelEndpointElement.Name)
                     {
-                        if (endpointConfigurationAddress == (Uri)null || endpointConfigurationAddress == currentchannelEndpointElement.Address)
+                        if (endpointConfigurationAddress == null || endpointConfigurationAddress == currentchannelEndpointElement.Address)
                         {
                             channelEndpointElement = currentchannelEndpointElement;
                             break;
@@ -96,7 +96,7 @@ namespace WcfClientLibrary
             if (channelEndpointElement != null)
             {
                 // Each part is filled from the file only when the base description left it unset.
-                if (serviceEndpoint.Address == (EndpointAddress)null)
+                if (serviceEndpoint.Address == null)
                 {
                     serviceEndpoint.Address = new EndpointAddress(channelEndpointElement.Address, GetIdentity(channelEndpointElement.Identity), channelEndpointElement.Headers.Headers);
                 }
@@ -121,11 +121,11 @@ namespace WcfClientLibrary
             {
                 // The message lists exactly the filters that were supplied, to show which lookup
                 // failed.
-                if (string.IsNullOrEmpty(endpointConfigurationName) && (endpointConfigurationAddress == (Uri)null))
+                if (string.IsNullOrEmpty(endpointConfigurationName) && (endpointConfigurationAddress == null))
                 {
                     throw new System.ArgumentException(string.Format("В конфигурационном файле нет определения конечной точки с контрактом \"{0}\" для клиента WCF сервера", serviceEndpoint.Contract.ConfigurationName));
                 }
-                else if (endpointConfigurationAddress == (Uri)null)
+                else if (endpointConfigurationAddress == null)
                 {
                     throw new System.ArgumentException(string.Format("В конфигурационном файле нет определения конечной точки с контрактом \"{0}\" и именем \"{1}\" для клиента WCF сервера", serviceEndpoint.Contract.ConfigurationName, endpointConfigurationName));
                 }
